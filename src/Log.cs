@@ -122,9 +122,8 @@ namespace ValnoNia
 										+ ex.InnerException.StackTrace;
 			}
 			
-			// A null name also passes this check and produces "Fout in functie '()'", because null
-			// concatenates as empty.
-			if (functionName != string.Empty)
+			// A null or empty name adds no prefix.
+			if (!string.IsNullOrEmpty(functionName))
 			{
 				errorMessage = "Fout in functie '" + functionName + "()': " + errorMessage;
 			}
