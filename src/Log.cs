@@ -259,10 +259,9 @@ namespace ValnoNia
                         // discarded.
                         sbContents.Remove(0, (int.Parse(fileinfo.Length.ToString()) - ValnoNia.Log.maxLogFileSize / 2)).ToString();                        
 
-                        // Overwrites the original file; WriteLine adds one more line break after
-                        // the kept text.
+                        // Overwrites the original file with the kept text as it is.
                         StreamWriter sw = new StreamWriter(logFile);
-                        sw.WriteLine(sbContents.ToString());
+                        sw.Write(sbContents.ToString());
                         sw.Close();
                     }
                     catch
@@ -368,9 +367,9 @@ namespace ValnoNia
 				}
 			}
 
-			// Cuts at the last backslash: "C:\App\x.exe" becomes "C:\App". When pos is 0 or -1,
-			// the path is returned unchanged.
-			int pos = appPath.LastIndexOf("\\");
+			// Cuts at the last directory separator: "C:\App\x.exe" becomes "C:\App". When pos is 0
+			// or -1, the path is returned unchanged.
+			int pos = appPath.LastIndexOf(System.IO.Path.DirectorySeparatorChar);
 			if ( pos > 0 )
 			{
 				appPath = appPath.Substring(0, pos);
