@@ -28,7 +28,9 @@ public class LogTests
     // The rows that the server stores while action runs.
     private static Row[] Stored(TdsServer target, Action action)
     {
-        int before = target.Rows.Count;
+        int before;
+        lock (target.Rows)
+            before = target.Rows.Count;
         action();
         lock (target.Rows)
             return target.Rows.Skip(before).ToArray();
