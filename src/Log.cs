@@ -2,7 +2,7 @@
  * Shows Dutch-language error, question and warning dialogs and records errors and messages as rows
  * in a SQL Server database, and can also trim a text log in the application folder. HandleError
  * turns an exception into one text plus a stack-trace text, may show it to the user, and then logs
- * it. Every log path ends in _WriteMessageToFile and then InsertToDb, which calls the
+ * it. Every log path ends in _WriteMessageToDb and then InsertToDb, which calls the
  * ApplicatieErrorLogInsert stored procedure. The dbConnection setter creates the shared database
  * object, so it must be set before logging. Until then, every logged message is silently dropped.
  */
@@ -76,7 +76,7 @@ namespace ValnoNia
 		}
 
         /// <summary>
-        /// Stays null until dbConnection is set, and while it is null _WriteMessageToFile writes
+        /// Stays null until dbConnection is set, and while it is null _WriteMessageToDb writes
         /// nothing.
         /// </summary>
         private static Database dbEL;
@@ -286,7 +286,7 @@ namespace ValnoNia
         /// </summary>
         private static void _LogMessage(string errorMessage, string stackTrace, bool showMessageBox)
 		{
-			_WriteMessageToFile(errorMessage + " -> " + stackTrace);
+			_WriteMessageToDb(errorMessage + " -> " + stackTrace);
 
 			if (showMessageBox == true)
 			{
@@ -296,7 +296,7 @@ namespace ValnoNia
 
 		private static void _LogMessage(string logMessage, bool showMessageBox)
 		{
-			_WriteMessageToFile(logMessage);
+			_WriteMessageToDb(logMessage);
 			if (showMessageBox == true)
 			{
 				MessageBox.Show(logMessage, _GetAppName() + " melding", MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -305,14 +305,14 @@ namespace ValnoNia
 
 		private static void _TraceMessage(string traceMessage)
 		{
-			_WriteMessageToFile(traceMessage);
+			_WriteMessageToDb(traceMessage);
 		}
 
 
 		/// <summary>
-		/// Despite its name, this only inserts into the database, and only when dbEL has been set.
+		/// Inserts into the database, and only when dbEL has been set.
 		/// </summary>
-		private static void _WriteMessageToFile(string message)
+		private static void _WriteMessageToDb(string message)
 		{
             if ((Log.dbEL != null))
                 Log.InsertToDb(message);
