@@ -255,9 +255,8 @@ namespace ValnoNia
 
                         // Remove changes the builder in place, dropping characters from the start
                         // to keep the newest tail. Example: a 3,000,000-byte file removes
-                        // 3,000,000 − 1,048,576 = 1,951,424 characters. The ToString result is
-                        // discarded.
-                        sbContents.Remove(0, (int.Parse(fileinfo.Length.ToString()) - ValnoNia.Log.maxLogFileSize / 2)).ToString();                        
+                        // 3,000,000 − 1,048,576 = 1,951,424 characters.
+                        sbContents.Remove(0, (int)fileinfo.Length - ValnoNia.Log.maxLogFileSize / 2);
 
                         // Overwrites the original file with the kept text as it is.
                         StreamWriter sw = new StreamWriter(logFile);
@@ -314,7 +313,7 @@ namespace ValnoNia
 		/// </summary>
 		private static void _WriteMessageToDb(string message)
 		{
-            if ((Log.dbEL != null))
+            if (Log.dbEL != null)
                 Log.InsertToDb(message);
 		}
 
@@ -384,7 +383,7 @@ namespace ValnoNia
             {                
                 // Any failure, for example when there is no entry assembly, yields an empty
                 // string, so dialog titles start with a space.
-                return System.Reflection.Assembly.GetEntryAssembly().GetName().Name.ToString();                
+                return System.Reflection.Assembly.GetEntryAssembly().GetName().Name;
             }
             catch
             {                
@@ -421,11 +420,9 @@ namespace ValnoNia
                 // anything before this throws.
                 rows = dbEL.ExecuteNonQuery(dbCommand);                    
             }
-            catch (Exception ex)
+            catch
             {
                 // Exceptions are swallowed so that logging never throws into the caller.
-                string xmlMessage;
-                xmlMessage = ex.Message;
             }
 
             return rows;
